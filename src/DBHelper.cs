@@ -284,6 +284,22 @@ namespace DNAIndexBuilder
             }
         }
 
+        /// <summary>
+        /// Runs a statement that returns no rows; errors reach the caller.
+        /// </summary>
+        public void ExecuteNonQuery(string sql)
+        {
+            using (var connection = new SqlConnection(connString))
+            {
+                connection.Open();
+
+                var sqlCommand = new SqlCommand(sql, connection);
+                // Index builds on a large table take long, as the catalog query does.
+                sqlCommand.CommandTimeout = 5400;
+                sqlCommand.ExecuteNonQuery();
+            }
+        }
+
         public bool UsesTenants()
         {
             bool bRes = false;

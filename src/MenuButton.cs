@@ -43,7 +43,9 @@ namespace DNAIndexBuilder
             if (Menu != null && mevent.Button == MouseButtons.Left && arrowRectangle.Contains(mevent.Location))
             {
                 // The menu opens just below the button's bottom edge, wherever inside the strip
-                // the click landed.
+                // the click landed. Releasing the capture that the press took keeps the mouse-up
+                // from raising Click as well.
+                Capture = false;
                 Menu.Show(this, 0, Height);
             }
             else

@@ -10,7 +10,7 @@ namespace DNAIndexBuilder
         public static bool ScheduleTask()
         {
             // The task runs this same executable with "-a", starting in its own folder.
-            string curPath  = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+            string curPath  = typeof(TaskScheduleHelper).Assembly.Location;
 
             using (var ts = new TaskService())
             {
