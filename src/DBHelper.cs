@@ -56,8 +56,8 @@ namespace DNAIndexBuilder
 
         public static string LoadConnection(string DSN, string appName)
         {
-            string dns = LoadConnection(DSN);
-            return $"{dns};Application Name={appName}";
+            string connectionString = LoadConnection(DSN);
+            return $"{connectionString};Application Name={appName}";
         }
 
         /// <summary>
