@@ -49,7 +49,7 @@ namespace DNAIndexBuilder
                     var exist = ndxlist[Name.ToLower()];
                     // Aggressive needs aggressive SQL, matching keys and the include count equal
                     // to AIncludeCount.
-                    if (!String.IsNullOrEmpty(exist.AgressiveSQL) && exist.KeysMatch(Keys) && IncludeColumns.Count() == exist.AIncludeCount)
+                    if (!String.IsNullOrEmpty(exist.AggressiveSQL) && exist.KeysMatch(Keys) && IncludeColumns.Count() == exist.AIncludeCount)
                         ret = IndexState.Aggressive;
                     // Normal is checked only if not Aggressive; otherwise the state stays
                     // OutOfSync.

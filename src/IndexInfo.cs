@@ -12,7 +12,7 @@ namespace DNAIndexBuilder
 
         public IndexInfo() {
             NormalSQL = "";
-            AgressiveSQL = "";
+            AggressiveSQL = "";
             NKeyCount = 0;
             NIncludeCount = 0;
             AKeyCount = 0;
@@ -21,7 +21,7 @@ namespace DNAIndexBuilder
 
         public List<string> KeyColumns;
         public string NormalSQL { get; set; }
-        public string AgressiveSQL { get; set; }
+        public string AggressiveSQL { get; set; }
         public string TableName { get; set; }
         public int NKeyCount { get; set; }
         public int NIncludeCount { get; set; }
@@ -31,7 +31,7 @@ namespace DNAIndexBuilder
         public bool HasAggressiveSQL {
             get
             {
-                return !string.IsNullOrEmpty(AgressiveSQL);
+                return !string.IsNullOrEmpty(AggressiveSQL);
             }
         }
 

@@ -48,7 +48,7 @@ namespace DNAIndexBuilder
             int includeCount = match.Groups[5].Success ? match.Groups[5].Value.Split(',').Length : 0;
             if (aggressive)
             {
-                info.AgressiveSQL = sql;
+                info.AggressiveSQL = sql;
                 info.AKeyCount = info.KeyColumns.Count;
                 info.AIncludeCount = includeCount;
             }
@@ -92,7 +92,7 @@ namespace DNAIndexBuilder
                 {
                     if (state != IndexState.Missing)
                         db.ExecuteNonQuery(String.Format("DROP INDEX [{0}] ON [{1}]", pair.Key, pair.Value.TableName));
-                    db.ExecuteNonQuery(useAggressive ? pair.Value.AgressiveSQL : pair.Value.NormalSQL);
+                    db.ExecuteNonQuery(useAggressive ? pair.Value.AggressiveSQL : pair.Value.NormalSQL);
                 }
             }
         }
